@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -14,9 +15,9 @@ namespace IPTVVLC
         static string strPgmPage2 = "";
         private static readonly HttpClient _httpClient = new HttpClient();
 
-        private const string strCurrPgmRSS1 = "https://epg1.example/guide.xml";
-        private const string strCurrPgmRSS2 = "https://epg2.example/epg/kai-epg.xml";
-        private const string strEncryptJSON5 = "https://streamconfig.example/data/encryptText5.json";
+        private static readonly string strCurrPgmRSS1 = ConfigurationManager.AppSettings["strCurrPgmRSS1"];
+        private static readonly string strCurrPgmRSS2 = ConfigurationManager.AppSettings["strCurrPgmRSS2"];
+        private static readonly string strEncryptJSON5 = ConfigurationManager.AppSettings["strEncryptJSON5"];
 
         /// <summary>
         /// One index means the same channel in every per-channel array below, so their orders must
