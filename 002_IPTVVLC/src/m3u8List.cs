@@ -47,7 +47,7 @@ namespace IPTVVLC
         /// How many quality URLs a channel has (1 to 3); getStreamList falls back to a lower URL
         /// when this is smaller than the requested level.
         /// </summary>
-        int[] m3u8Playable = { 3, 3, 3, 3, 3, 3, 1, 1, 1, 1, 1 };
+        int[] m3u8Playable = { 3, 3, 3, 3, 3, 3, 1, 1, 1, 1, 1, 3 };
 
         // 番組表1の局ID
         string[] strStationIDPgm1 = new string[]
@@ -162,8 +162,6 @@ namespace IPTVVLC
             catch (Exception ex)
             {
                 Console.Error.WriteLine(ex);
-                // If the first guide fails, the second is not fetched at all.
-                return;
             }
 
             try

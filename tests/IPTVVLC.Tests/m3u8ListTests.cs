@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using Xunit;
 
@@ -21,7 +22,9 @@ namespace IPTVVLC.Tests
             File.WriteAllText(Path.Combine(folder, "data", "encryptText5.txt"),
                 "日本テレビ 4K,ntv,https://s/ntv/1,https://s/ntv/2,https://s/ntv/3\n" +
                 "休止中,ex,,,\n" +
-                "TBS,tbs,https://s/tbs/1,https://s/tbs/2,https://s/tbs/3");
+                "TBS,tbs,https://s/tbs/1,https://s/tbs/2,https://s/tbs/3\n" +
+                string.Concat(Enumerable.Repeat(",,,,\n", 8)) +
+                "BS11,bs11,https://s/bs11/1,https://s/bs11/2,https://s/bs11/3");
             File.WriteAllText(Path.Combine(folder, "guide.xml"), "<tv>" +
                 Programme("JOAXDTV.jp", -1, 1, "ニュース &amp; 天気") +
                 Programme("JORXDTV.jp", -10, -1, "終わった番組") +
@@ -63,6 +66,9 @@ namespace IPTVVLC.Tests
             Assert.Equal("https://s/tbs/2", list.getStreamList(1, 2));
             Assert.Equal("https://s/tbs/3", list.getStreamList(2, 2));
             Assert.Equal("https://s/tbs/1", list.getStreamList(3, 2));
+
+            Assert.Equal("BS11", list.m3u8Station[11]);
+            Assert.Equal("https://s/bs11/3", list.getStreamList(2, 11));
         }
 
         [Fact]
