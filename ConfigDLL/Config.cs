@@ -12,16 +12,16 @@ namespace ConfigDLL
         public static string getStreamConfig (string strEncryptText) {
 
             // The four resource parts must join in this order to form one valid Base64 string.
-            string privateKeyPath  = ConfigDLL.Properties.Resources.PrivateBase64Key1 
+            string privateKeyBase64 = ConfigDLL.Properties.Resources.PrivateBase64Key1 
                                    + ConfigDLL.Properties.Resources.PrivateBase64Key2 
                                    + ConfigDLL.Properties.Resources.PrivateBase64Key3 
                                    + ConfigDLL.Properties.Resources.PrivateBase64Key4;
 
             // The decoded UTF-8 text is used as RSA key XML, so it must include the private
             // parameters for Decrypt to work.
-            string decodedPathBytes = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(privateKeyPath));
+            string privateKeyXml = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(privateKeyBase64));
 
-            return Decrypt(strEncryptText, decodedPathBytes);
+            return Decrypt(strEncryptText, privateKeyXml);
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace ConfigDLL
             // decryption.
             var dict = ser.Deserialize<Dictionary<string, object>>(json);
 
-            //(新) 各データを Base64 から復号 (配列として始める)
+            // 各データを Base64 から復号 (配列として始める)
             byte[] encryptedKey = Convert.FromBase64String(dict["ek"].ToString()); // RSA 暗号化された AES キー部分
             byte[] iv = Convert.FromBase64String(dict["iv"].ToString());           // AES 暗号化時の IV
             byte[] cipherText = Convert.FromBase64String(dict["ct"].ToString());   // AES 暗号化された本文
