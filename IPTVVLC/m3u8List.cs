@@ -142,9 +142,6 @@ namespace IPTVVLC
 
         public void readCurrPgmRSS()
         {
-            string strContents1 = "";
-            string strContents2 = "";
-
             try
             {
                 // Both guide pages are static, so a failed fetch leaves the last good content in
@@ -155,8 +152,7 @@ namespace IPTVVLC
                 using (System.IO.Stream stream = wrs1.GetResponseStream())
                 using (StreamReader sr = new StreamReader(stream, Encoding.UTF8))
                 {
-                    strContents1 = sr.ReadToEnd();
-                    strPgmPage1 = strContents1;
+                    strPgmPage1 = sr.ReadToEnd();
                 }
             }
             catch (Exception ex)
@@ -172,8 +168,7 @@ namespace IPTVVLC
                 using (System.IO.Stream stream = wrs2.GetResponseStream())
                 using (StreamReader sr = new StreamReader(stream, Encoding.UTF8))
                 {
-                    strContents2 = sr.ReadToEnd();
-                    strPgmPage2 = strContents2;
+                    strPgmPage2 = sr.ReadToEnd();
                 }
             }
             catch (Exception ex)
@@ -208,11 +203,10 @@ namespace IPTVVLC
         /// </summary>
         private DateTime getCalculatedEPGTime(string strTime)
         {
-            var culture = (IFormatProvider)CultureInfo.InvariantCulture;
             string strDateTimeStart = strTime.Substring(0, 14);
             // Skips the space at position 14.
             string strDiff = strTime.Substring(15, 5);
-            DateTime dtResult = DateTime.ParseExact(strDateTimeStart, "yyyyMMddHHmmss", culture);
+            DateTime dtResult = DateTime.ParseExact(strDateTimeStart, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
             // Subtracting a positive offset reaches UTC; a negative offset is added.
             int iSign = strDiff[0] == '-' ? 1 : -1;
             int iTimeDiffHour = int.Parse(strDiff.Substring(1, 2));
